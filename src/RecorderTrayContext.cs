@@ -36,7 +36,6 @@ namespace RenneLin.RTCRecorder
                 ContextMenuStrip = menu,
                 Visible = true
             };
-            _stateItem.Text = DescribeState();
         }
 
         private void OpenSessionsFolder()
