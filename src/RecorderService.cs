@@ -125,9 +125,10 @@ namespace RenneLin.RTCRecorder
                 }
                 MMDevice microphone = FindDefault(DataFlow.Capture);
                 MMDevice output = FindDefault(DataFlow.Render);
-                if (DeviceError(microphone, output) != null)
+                string deviceError = DeviceError(microphone, output);
+                if (deviceError != null)
                 {
-                    throw new InvalidOperationException(DeviceError(microphone, output));
+                    throw new InvalidOperationException(deviceError);
                 }
 
                 string sessionId = NormalizeSessionId(request.SessionId);
