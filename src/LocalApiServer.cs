@@ -95,6 +95,14 @@ namespace RenneLin.RTCRecorder
                         return;
                     }
 
+                    // A browser's Host other than loopback's is a foreign hostname rebound here.
+                    string host = request.Headers.ContainsKey("Host") ? request.Headers["Host"].Split(':')[0] : "localhost";
+                    if (host != "127.0.0.1" && !host.Equals("localhost", StringComparison.OrdinalIgnoreCase))
+                    {
+                        await WriteJsonAsync(stream, 403, new { ok = false, error = "Host no autorizado." }, origin).ConfigureAwait(false);
+                        return;
+                    }
+
                     // Preflight is answered only after the origin check, so only listed origins
                     // get the CORS headers.
                     if (request.Method == "OPTIONS")

@@ -62,10 +62,6 @@ namespace RenneLin.RTCRecorder
         public string url { get; set; }
     }
 
-    /// <summary>
-    /// Returned under "session" in the /stop response, with its property names used verbatim as
-    /// keys.
-    /// </summary>
     internal sealed class StopResult
     {
         public string sessionId { get; set; }

@@ -118,6 +118,10 @@ namespace RenneLin.RTCRecorder.Tests
             HttpRequestMessage unlisted = new HttpRequestMessage(HttpMethod.Get, "/health");
             unlisted.Headers.Add("Origin", "http://localhost:3001");
             Assert.Equal(HttpStatusCode.Forbidden, (await _client.SendAsync(unlisted)).StatusCode);
+
+            HttpRequestMessage rebound = new HttpRequestMessage(HttpMethod.Get, "/health");
+            rebound.Headers.Host = "rebound.example";
+            Assert.Equal(HttpStatusCode.Forbidden, (await _client.SendAsync(rebound)).StatusCode);
         }
 
         public void Dispose()
