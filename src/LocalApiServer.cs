@@ -40,7 +40,7 @@ namespace RenneLin.RTCRecorder
         public void Start()
         {
             _listener.Start();
-            _loop = Task.Run((Func<Task>)AcceptLoopAsync);
+            _loop = Task.Run(AcceptLoopAsync);
         }
 
         private async Task AcceptLoopAsync()
@@ -88,7 +88,7 @@ namespace RenneLin.RTCRecorder
 
                     // Requests with no Origin header, such as non-browser clients, pass; only a
                     // present, unlisted origin is refused.
-                    var origin = request.Headers.ContainsKey("Origin") ? request.Headers["Origin"] : "";
+                    string origin = request.Headers.ContainsKey("Origin") ? request.Headers["Origin"] : "";
                     if (!string.IsNullOrWhiteSpace(origin) && !AllowedOrigins.Contains(origin))
                     {
                         await WriteJsonAsync(stream, 403, new { ok = false, error = "Origen no autorizado." }, origin).ConfigureAwait(false);
@@ -137,9 +137,9 @@ namespace RenneLin.RTCRecorder
                     if (request.Method == "POST" && request.Path == "/start")
                     {
                         // A missing body is read as an empty string.
-                        var request_obj = _json.Deserialize<StartRequest>(Encoding.UTF8.GetString(request.Body ?? new byte[0]));
+                        StartRequest startRequest = _json.Deserialize<StartRequest>(Encoding.UTF8.GetString(request.Body ?? new byte[0]));
                         Guid unusedSession;
-                        if (request_obj == null || !Guid.TryParse(request_obj.SessionId, out unusedSession))
+                        if (startRequest == null || !Guid.TryParse(startRequest.SessionId, out unusedSession))
                         {
                             await WriteJsonAsync(stream, 400, new { ok = false, error = "sessionId no válido." }, origin).ConfigureAwait(false);
                             return;
@@ -147,7 +147,7 @@ namespace RenneLin.RTCRecorder
 
                         try
                         {
-                            StartResult result = _recorder.Start(request_obj);
+                            StartResult result = _recorder.Start(startRequest);
                             await WriteJsonAsync(stream, 200, new
                             {
                                 ok = true,
@@ -337,7 +337,7 @@ namespace RenneLin.RTCRecorder
                 headerBytes.Add(b);
                 // Tracks progress through CR LF CR LF: a CR is expected at states 0 and 2, an LF
                 // at 1 and 3; a stray CR restarts at 1 and any other byte resets to 0.
-                matched = (b == (matched == 0 || matched == 2 ? (byte)13 : (byte)10))
+                matched = (b == (matched == 0 || matched == 2 ? 13 : 10))
                     ? matched + 1
                     : (b == 13 ? 1 : 0);
                 if (matched == 4)
